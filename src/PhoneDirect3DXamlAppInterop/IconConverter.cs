@@ -1,0 +1,105 @@
+using System;
+using System.Globalization;
+using System.IO;
+using System.IO.IsolatedStorage;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Windows.Data;
+using System.Windows.Media.Imaging;
+
+namespace PhoneDirect3DXamlAppInterop
+{
+	public class IconConverter : IValueConverter
+	{
+		public object Convert(object value, Type targettype, object parameter, CultureInfo culture)
+		{
+			string name = (string)value;
+			int index = name.LastIndexOf(".") + 1;
+			string ext = name.Substring(index, name.Count() - index);
+
+			if (ext.Length > 3)
+			{
+				return new BitmapImage(new Uri("/assets/folder.png", UriKind.RelativeOrAbsolute));
+			}
+			BitmapSource image = null;
+			try
+			{
+				image = AsyncHelpers.RunSync<BitmapSource>(() => FetchImage(name + "1.jpg"));
+			}
+			catch (Exception)
+			{
+				image = null;
+			}
+			if (image != null)
+			{
+				return image;
+			}
+			return new BitmapImage(new Uri("/assets/tiles/FlipCycleTileSmall.png", UriKind.RelativeOrAbsolute));
+		}
+
+		private Task<Stream> LoadImageAsync(string filename)
+		{
+			return Task.Factory.StartNew(delegate
+			{
+				Stream result = null;
+				try
+				{
+					if (filename == null)
+					{
+						return result;
+					}
+					using (IsolatedStorageFile userStoreForApplication = IsolatedStorageFile.GetUserStoreForApplication())
+					{
+						if (userStoreForApplication.FileExists(filename))
+						{
+							result = userStoreForApplication.OpenFile(filename, FileMode.Open, FileAccess.Read);
+						}
+					}
+				}
+				catch (IOException)
+				{
+				}
+				catch (IsolatedStorageException)
+				{
+				}
+				catch (AccessViolationException)
+				{
+				}
+				catch (ArgumentException)
+				{
+				}
+				catch (InvalidOperationException)
+				{
+				}
+				return result;
+			});
+		}
+
+		public async Task<BitmapSource> FetchImage(string filename)
+		{
+			BitmapImage image = null;
+			Stream stream = await LoadImageAsync(filename);
+			try
+			{
+				if (stream != null)
+				{
+					image = new BitmapImage();
+					image.SetSource(stream);
+				}
+			}
+			finally
+			{
+				if (stream != null)
+				{
+					((IDisposable)stream).Dispose();
+				}
+			}
+			return image;
+		}
+
+		public object ConvertBack(object value, Type targettype, object parameter, CultureInfo culture)
+		{
+			throw new NotSupportedException();
+		}
+	}
+}
