@@ -3,12 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Documents;
 using System.Windows.Input;
-using System.Windows.Media.Animation;
 using Microsoft.Phone.Controls;
-using System.Windows.Controls.Primitives;
-using Windows.Phone.System;
 using Microsoft.Phone.Info;
 using PhoneDirect3DXamlAppInterop.Resources;
 using System.IO.IsolatedStorage;
@@ -22,7 +18,6 @@ using Windows.Storage.Streams;
 using System.Windows.Media.Imaging;
 using Windows.Storage.FileProperties;
 using System.Windows.Threading;
-using System.Windows.Interop;
 using Microsoft.Phone.Storage;
 using Microsoft.Phone;
 using Microsoft.Phone.Tasks;
@@ -121,6 +116,10 @@ namespace PhoneDirect3DXamlAppInterop
             this.ApplicationBar.MenuItems.Add(btnMl);
             this.ApplicationBar.MenuItems.Add(btnMr);
                   
+            licence = new LicenseInformation();
+            trialMode = licence.IsTrial();
+            autoSave = settings.AutoSaveSetting;
+
             var rootFrame = (App.Current as App).RootFrame;
             rootFrame.Obscured += OnObscured;
             rootFrame.Unobscured += Unobscured;
@@ -168,30 +167,49 @@ namespace PhoneDirect3DXamlAppInterop
         {
             if (m_d3dBackground != null)
             {
-                m_d3dBackground.setConfig(settings.ImageSizeSetting, 
-                                        settings.FrameSkipSetting, 
-                                        settings.BiosSetting,
-                                        settings.SoundSetting,
-                                        settings.VcTransparencySetting,
-                                        settings.CpuSpeedSetting,
-                                        settings.CpuBiasSetting,
-                                        settings.VideoLightSetting,
-                                        settings.VideoBlendSetting,
-                                        settings.SkinSetting,
-                                        settings.AnalogSetting,
-                                        settings.SIrqSetting,
-                                        settings.FrameLimitSetting,
-                                        settings.AccellSetting);
-
-                m_d3dBackground.setVolume(settings.VolumeSetting / (float)255);
-                KeyConfig();
+                Apply_Settings();
             }
             base.OnNavigatedTo(e);
         }
 
+        void Apply_Settings()
+        {
+            m_d3dBackground.setConfig(settings.ImageSizeSetting, 
+                                    settings.FrameSkipSetting, 
+                                    settings.BiosSetting,
+                                    settings.SoundSetting,
+                                    settings.VcTransparencySetting,
+                                    settings.CpuSpeedSetting,
+                                    settings.CpuBiasSetting,
+                                    settings.VideoLightSetting,
+                                    settings.VideoBlendSetting,
+                                    settings.SkinSetting,
+                                    settings.AnalogSetting,
+                                    settings.SIrqSetting,
+                                    settings.FrameLimitSetting,
+                                    settings.AccellSetting);
+
+            m_d3dBackground.setVolume(settings.VolumeSetting / (float)255);
+            KeyConfig();
+        }
+
         private async void DrawingSurfaceBackground_Loaded(object sender, RoutedEventArgs e)
         {
-            string file = NativeActivationIdentifier.GetActivationParams();
+            if (m_d3dBackground != null)
+                return;
+            m_d3dBackground = new PhoneDirect3DXamlAppComponent.Direct3DBackground();
+            m_d3dContentProvider = m_d3dBackground.CreateContentProvider();
+            DrawingSurfaceBackground.SetBackgroundContentProvider(m_d3dContentProvider);
+            DrawingSurfaceBackground.SetBackgroundManipulationHandler(m_d3dBackground);
+            Apply_Settings();
+
+            string file, swap;
+            if (NavigationContext.QueryString.TryGetValue("swap", out swap) && swap == "true")
+                DiskSwap = true;
+            if (NavigationContext.QueryString.TryGetValue("fileToken", out fileID))
+                file = SharedStorageAccessManager.GetSharedFileName(fileID);
+            else if (!NavigationContext.QueryString.TryGetValue("sdfilename", out file))
+                NavigationContext.QueryString.TryGetValue("infilename", out file);
             
             if (file == null || file.Length < 3)
             {
@@ -202,9 +220,13 @@ namespace PhoneDirect3DXamlAppInterop
 
             filename = file.Substring(file.LastIndexOf("\\") + 1);
 
-            if (file.Contains("sharedstoragecache"))
+            if (fileID != null)
             {
                 GetSharedRom(filename);
+            }
+            else if (NavigationContext.QueryString.ContainsKey("infilename"))
+            {
+                await Start_Rom(filename);
             }
             else
             {
@@ -465,25 +487,7 @@ namespace PhoneDirect3DXamlAppInterop
                     await CopySDRomM(filename);
                 }
 
-                if (DiskSwap)
-                {
-                    if (m_d3dBackground.ChangeDisk(substrFilename) == 1)
-                    {
-                        DiskSwap = false;
-                        if (NavigationService.CanGoBack) NavigationService.GoBack();
-                        else NavigationService.Navigate(new Uri("/MainPage.xaml?reload=true", UriKind.Relative));
-                    }
-                    else
-                    {
-                        DiskSwap = false;
-                    }
-                    NavigationService.RemoveBackEntry();
-                }
-                else if (m_d3dBackground.LoadRom(substrFilename, autoSave) == 1)
-                {
-                    if (NavigationService.CanGoBack) NavigationService.GoBack();
-                    else NavigationService.Navigate(new Uri("/MainPage.xaml?reload=true", UriKind.Relative));
-                }
+                await Start_Rom(substrFilename);
             }
             catch (InvalidOperationException)
             {
@@ -510,6 +514,39 @@ namespace PhoneDirect3DXamlAppInterop
                 if (NavigationService.CanGoBack) NavigationService.GoBack();
                 else NavigationService.Navigate(new Uri("/MainPage.xaml?reload=true", UriKind.Relative));
             }
+        }
+
+        async Task Start_Rom(string substrFilename)
+        {
+            if (DiskSwap)
+            {
+                if (m_d3dBackground.ChangeDisk(substrFilename) == 1)
+                {
+                    DiskSwap = false;
+                    if (NavigationService.CanGoBack) NavigationService.GoBack();
+                    else NavigationService.Navigate(new Uri("/MainPage.xaml?reload=true", UriKind.Relative));
+                }
+                else
+                {
+                    DiskSwap = false;
+                }
+                NavigationService.RemoveBackEntry();
+            }
+            else if (m_d3dBackground.LoadRom(substrFilename, autoSave) == 1)
+            {
+                if (NavigationService.CanGoBack) NavigationService.GoBack();
+                else NavigationService.Navigate(new Uri("/MainPage.xaml?reload=true", UriKind.Relative));
+                return;
+            }
+            else if (trialMode)
+            {
+                adCounter = 30;
+                adTimer.Interval = TimeSpan.FromSeconds(1);
+                adTimer.Tick += adTimer_Tick;
+                adTimer.Start();
+                AdWindow.IsOpen = true;
+            }
+            await UpdateStatesList(filename);
         }
 
 
@@ -683,11 +720,7 @@ namespace PhoneDirect3DXamlAppInterop
             {
                 await SharedStorageAccessManager.CopySharedFileAsync(ApplicationData.Current.LocalFolder, filename, NameCollisionOption.ReplaceExisting, fileID);
                 
-                if (m_d3dBackground.LoadRom(filename, autoSave) == 1)
-                {
-                    if (NavigationService.CanGoBack) NavigationService.GoBack();
-                    else NavigationService.Navigate(new Uri("/MainPage.xaml?reload=true", UriKind.Relative));
-                }
+                await Start_Rom(filename);
 
             }
             catch (IOException)
@@ -876,7 +909,7 @@ namespace PhoneDirect3DXamlAppInterop
 
         void Open_Settings(object sender, EventArgs e)
         {
-            NavigationService.Navigate(new Uri("/Options.xaml", UriKind.Relative));
+            NavigationService.Navigate(new Uri("/Options.xaml?emulating=true", UriKind.Relative));
         }
 
 
@@ -999,7 +1032,11 @@ namespace PhoneDirect3DXamlAppInterop
 
         private void adApplicationBarInfo_ButtonClick(object sender, ApplicationBarButtonClickEventArgs e)
         {
-            if (adCounter == 0) return;
+            if (adCounter == 0)
+            {
+                AdWindow.IsOpen = false;
+                return;
+            }
             if (MessageBox.Show(AppResources.FullVersionText, AppResources.BuyQuestionText, MessageBoxButton.OKCancel) == MessageBoxResult.OK)
             {
                 MarketplaceDetailTask marketplaceDetailTask = new MarketplaceDetailTask();

@@ -1,18 +1,14 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Ink;
 using System.Windows.Media;
-using System.Windows.Media.Animation;
 using Microsoft.Phone.Controls;
 using System.Xml.Serialization;
 using System.Windows.Media.Imaging;
-using System.Windows.Resources;
 using System.ComponentModel;
 using Microsoft.Phone.Marketplace;
 using Microsoft.Phone.Shell;
 using Microsoft.Phone.Tasks;
-using System.Windows.Controls.Primitives;
 using PhoneDirect3DXamlAppInterop.Resources;
 
 namespace PhoneDirect3DXamlAppInterop
