@@ -915,7 +915,7 @@ namespace PhoneDirect3DXamlAppInterop
                     continue;
                 }
                 
-                FtpDescSource.Add(new GameDesc(file.Path, AppResources.SizeText + " " + (file.GetBasicPropertiesAsync().GetAwaiter().GetResult()).Size / 1024 / 1024 + "MB", file.Name, true, false));
+                FtpDescSource.Add(new GameDesc(file.Path, AppResources.SizeText + " " + (file.GetBasicPropertiesAsync().GetAwaiter().GetResult()).Size / 1024 / 1024 + "MB", file.Name, false, false));
             }
             FileList = AlphaKeyGroup<GameDesc>.CreateGroups(FtpDescSource, System.Threading.Thread.CurrentThread.CurrentCulture, (GameDesc s) => { return s.Name; }, true);
             RomList.ItemsSource = FileList;
@@ -1076,7 +1076,12 @@ namespace PhoneDirect3DXamlAppInterop
                 return;
             }
 
-            await client.GetAsync(baseFolder + "/files");
+            LiveOperationResult result = await client.GetAsync((baseFolder == "" ? "me/skydrive" : baseFolder) + "/files");
+            SkyDescSource.Clear();
+            foreach (dynamic item in (List<dynamic>)result.Result["data"])
+            {
+                SkyDescSource.Add(new GameDesc(item["id"], AppResources.SizeText + " " + item["size"] / 1024 + "KB", item["name"], false, item["type"] == "folder"));
+            }
             SkyFileList = AlphaKeyGroup<GameDesc>.CreateGroups(SkyDescSource, System.Threading.Thread.CurrentThread.CurrentCulture, (GameDesc s) => { return s.Name; }, true);
             SkyRomList.ItemsSource = SkyFileList;
         }

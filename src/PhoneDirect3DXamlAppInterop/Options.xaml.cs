@@ -18,6 +18,24 @@ namespace PhoneDirect3DXamlAppInterop
 		public Options()
 		{
 			InitializeComponent();
+			ImageSize.SelectedIndex = settings.ImageSizeSetting;
+			FrameSkip.SelectedIndex = settings.FrameSkipSetting;
+			FrameLimit.IsChecked = settings.FrameLimitSetting;
+			ScreenSaver.IsChecked = settings.ScreenSaverSetting;
+			SoundSettings.IsChecked = settings.SoundSetting;
+			SoundIRQ.IsChecked = settings.SIrqSetting;
+			Volume.Value = settings.VolumeSetting;
+			CpuSpeed.SelectedIndex = settings.CpuSpeedSetting;
+			CpuBias.SelectedIndex = settings.CpuBiasSetting;
+			videoLight.IsChecked = settings.VideoLightSetting;
+			videoBlend.IsChecked = settings.VideoBlendSetting;
+			Bios.IsChecked = settings.BiosSetting;
+			VCTransparency.Value = settings.VcTransparencySetting;
+			Moga.IsChecked = settings.MogaSetting;
+			Skin.IsChecked = settings.SkinSetting;
+			Analog.IsChecked = settings.AnalogSetting;
+			Accell.IsChecked = settings.AccellSetting;
+			OrientSetting.SelectedIndex = settings.OrientSetting;
 			base.ApplicationBar = new ApplicationBar();
 			base.ApplicationBar.IsMenuEnabled = true;
 			base.ApplicationBar.IsVisible = true;

@@ -1,9 +1,14 @@
 using System;
+using System.Collections;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.IO.IsolatedStorage;
 using System.Windows;
+using System.Windows.Controls;
 using Microsoft.Phone.Controls;
 using PhoneDirect3DXamlAppInterop;
+using Telerik.Windows.Controls;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -52,6 +57,24 @@ namespace PhoneDirect3DXamlAppInterop.Tests
         {
             using (var stream = store.OpenFile(name, FileMode.Create))
                 stream.Write(new byte[size], 0, size);
+        }
+
+        // The button that a list's template makes for an item, as the list shows it.
+        protected static Button ItemButton(LongListSelector list, GameDesc item)
+        {
+            var button = (Button)list.ItemTemplate.LoadContent();
+            button.DataContext = item;
+            return button;
+        }
+
+        protected static void TapContextItem(Button button, string content)
+        {
+            RadContextMenu.GetContextMenu(button).Items.Cast<RadContextMenuItem>().Single(i => (string)i.Content == content).Tap();
+        }
+
+        protected static List<GameDesc> Listed(LongListSelector list)
+        {
+            return list.ItemsSource.Cast<IEnumerable>().SelectMany(group => group.Cast<GameDesc>()).ToList();
         }
 
         protected static string NewFolder()
