@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.IO.IsolatedStorage;
 using System.Windows;
+using System.Xml.Serialization;
 using System.Windows.Controls;
 using Microsoft.Phone.Controls;
 using PhoneDirect3DXamlAppInterop;
@@ -46,6 +47,31 @@ namespace PhoneDirect3DXamlAppInterop.Tests
                 Run();
             }
             return frame.Content as MainPage;
+        }
+
+        protected MainPage ShowInternal()
+        {
+            MainPage page = Launch();
+            page.btn_Internal.Tap();
+            Run(() => page.RomList.ItemsSource != null && page.btn_Internal.IsEnabled);
+            page.PanoramaPage.SelectedIndex = 1;
+            return page;
+        }
+
+        protected MainPage ShowSDCard(string card)
+        {
+            Environment.SetEnvironmentVariable("SDCARD_DIR", card);
+            MainPage page = Launch();
+            page.btn_SDCard.Tap();
+            Run(() => page.RomList.ItemsSource != null && page.btn_SDCard.IsEnabled);
+            page.PanoramaPage.SelectedIndex = 1;
+            return page;
+        }
+
+        protected List<GameDesc> SavedRecent()
+        {
+            using (var stream = store.OpenFile("recentRoms.xml", FileMode.Open))
+                return (List<GameDesc>)new XmlSerializer(typeof(List<GameDesc>)).Deserialize(stream);
         }
 
         protected void Run(Func<bool> until = null)
