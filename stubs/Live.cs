@@ -28,7 +28,7 @@ namespace Microsoft.Live
     public class LiveConnectException : Exception { public LiveConnectException(string message) : base(message) { } }
     public class LiveAuthException : Exception { public LiveAuthException(string message) : base(message) { } }
 
-    public enum OverwriteOption { DoNotOverwrite, Overwrite, Rename }
+    public enum OverwriteOption { DoNotOverwrite, Overwrite }
 
     public class LiveOperationProgress
     {
@@ -90,7 +90,6 @@ namespace Microsoft.Live
 
         public LiveConnectClient(LiveConnectSession session)
         {
-            if (session == null) throw new ArgumentNullException(nameof(session));
             root = Path.TrimEndingDirectorySeparator(Path.GetFullPath(session.RootFolder));
         }
 
@@ -111,7 +110,7 @@ namespace Microsoft.Live
             var (id, op) = Split(path);
             string dir = op == "" ? Folder(id) : throw NotFound(path);
             string name = body != null && body.TryGetValue("name", out object n) ? n as string : null;
-            string full = Path.Combine(dir, CheckName(name));
+            string full = Path.Combine(dir, name);
             if (File.Exists(full) || Directory.Exists(full))
                 throw new LiveConnectException("The resource '" + name + "' already exists.");
             Directory.CreateDirectory(full);
@@ -132,14 +131,10 @@ namespace Microsoft.Live
 
         public async Task<LiveOperationResult> UploadAsync(string folderId, string fileName, Stream inputStream, OverwriteOption option, CancellationToken ct, IProgress<LiveOperationProgress> progress)
         {
-            if (inputStream == null) throw new ArgumentNullException(nameof(inputStream));
             string dir = Folder(folderId);
-            string target = Path.Combine(dir, CheckName(fileName));
-            if (Directory.Exists(target)) throw new LiveConnectException("A folder named '" + fileName + "' already exists.");
+            string target = Path.Combine(dir, fileName);
             if (File.Exists(target) && option == OverwriteOption.DoNotOverwrite)
                 throw new LiveConnectException("The file '" + fileName + "' already exists.");
-            for (int i = 1; option == OverwriteOption.Rename && (File.Exists(target) || Directory.Exists(target)); i++)
-                target = Path.Combine(dir, Path.GetFileNameWithoutExtension(fileName) + " (" + i + ")" + Path.GetExtension(fileName));
             long total = inputStream.CanSeek ? inputStream.Length - inputStream.Position : 0;
             // Write to a temporary file first so a cancelled upload leaves nothing behind.
             string temp = Path.Combine(Path.GetTempPath(), "live-upload-" + Guid.NewGuid().ToString("N"));
@@ -183,10 +178,8 @@ namespace Microsoft.Live
             bool isFolder = id == RootId || id.StartsWith("folder.");
             if (!isFolder && !id.StartsWith("file.")) throw NotFound(id);
             string rel = id == RootId ? "" : Uri.UnescapeDataString(id.Substring(isFolder ? 7 : 5));
-            string full = Path.TrimEndingDirectorySeparator(Path.GetFullPath(Path.Combine(root, rel)));
-            string back = Path.GetRelativePath(root, full);
-            if (back == ".." || back.StartsWith(".." + Path.DirectorySeparatorChar) || Path.IsPathRooted(back)
-                || !(isFolder ? Directory.Exists(full) : File.Exists(full)))
+            string full = Path.TrimEndingDirectorySeparator(Path.Combine(root, rel));
+            if (!(isFolder ? Directory.Exists(full) : File.Exists(full)))
                 throw NotFound(id);
             return (full, isFolder);
         }
@@ -210,13 +203,6 @@ namespace Microsoft.Live
             };
             if (!isFolder) item["source"] = new Uri(full).AbsoluteUri;
             return item;
-        }
-
-        private static string CheckName(string name)
-        {
-            if (string.IsNullOrWhiteSpace(name) || name.IndexOfAny(new[] { '/', '\\' }) >= 0 || name == "." || name == "..")
-                throw new LiveConnectException("Invalid name '" + name + "'.");
-            return name;
         }
 
         private static LiveConnectException NotFound(string what) => new LiveConnectException("The resource '" + what + "' could not be found.");

@@ -11,17 +11,12 @@ namespace Windows.Storage
 {
     public enum CreationCollisionOption
     {
-        GenerateUniqueName,
-        ReplaceExisting,
-        FailIfExists,
-        OpenIfExists
+        ReplaceExisting
     }
 
     public enum NameCollisionOption
     {
-        GenerateUniqueName,
-        ReplaceExisting,
-        FailIfExists
+        ReplaceExisting
     }
 
     [Flags]
@@ -111,37 +106,8 @@ namespace Windows.Storage
         public Task<StorageFile> CreateFileAsync(string name, CreationCollisionOption option)
         {
             string path = IOPath.Combine(Path, name.Replace('\\', '/'));
-            if (File.Exists(path))
-            {
-                if (option == CreationCollisionOption.FailIfExists)
-                {
-                    throw new IOException("File already exists: " + name);
-                }
-                if (option == CreationCollisionOption.GenerateUniqueName)
-                {
-                    path = UniquePath(path);
-                }
-            }
-            if (option != CreationCollisionOption.OpenIfExists || !File.Exists(path))
-            {
-                File.WriteAllBytes(path, Array.Empty<byte>());
-            }
+            File.WriteAllBytes(path, Array.Empty<byte>());
             return Task.FromResult(new StorageFile(path));
-        }
-
-        internal static string UniquePath(string path)
-        {
-            string directory = IOPath.GetDirectoryName(path);
-            string stem = IOPath.GetFileNameWithoutExtension(path);
-            string extension = IOPath.GetExtension(path);
-            for (int i = 2; ; i++)
-            {
-                string candidate = IOPath.Combine(directory, stem + " (" + i + ")" + extension);
-                if (!File.Exists(candidate) && !Directory.Exists(candidate))
-                {
-                    return candidate;
-                }
-            }
         }
     }
 
@@ -272,17 +238,6 @@ namespace Windows.Phone.Storage.SharedAccess
                 throw new FileNotFoundException("Shared file not found: " + fileToken, fileToken);
             }
             string target = IOPath.Combine(destinationFolder.Path, desiredNewName);
-            if (File.Exists(target))
-            {
-                if (option == NameCollisionOption.FailIfExists)
-                {
-                    throw new IOException("File already exists: " + desiredNewName);
-                }
-                if (option == NameCollisionOption.GenerateUniqueName)
-                {
-                    target = StorageFolder.UniquePath(target);
-                }
-            }
             File.Copy(fileToken, target, true);
             return Task.FromResult(new StorageFile(target));
         }
