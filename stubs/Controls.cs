@@ -26,34 +26,16 @@ namespace System.Windows.Markup
 namespace System.Windows.Controls
 {
     // Children and items: what is added gets its container as parent.
-    public class UIElementCollection : Collection<UIElement>
+    public class ChildCollection<T> : Collection<T>
     {
         private readonly FrameworkElement owner;
 
-        internal UIElementCollection(FrameworkElement owner)
+        internal ChildCollection(FrameworkElement owner)
         {
             this.owner = owner;
         }
 
-        protected override void InsertItem(int index, UIElement item)
-        {
-            var element = item as FrameworkElement;
-            if (element != null)
-                element.Parent = owner;
-            base.InsertItem(index, item);
-        }
-    }
-
-    public class ItemCollection : Collection<object>
-    {
-        private readonly FrameworkElement owner;
-
-        internal ItemCollection(FrameworkElement owner)
-        {
-            this.owner = owner;
-        }
-
-        protected override void InsertItem(int index, object item)
+        protected override void InsertItem(int index, T item)
         {
             var element = item as FrameworkElement;
             if (element != null)
@@ -153,10 +135,10 @@ namespace System.Windows.Controls
     {
         public Panel()
         {
-            Children = new UIElementCollection(this);
+            Children = new ChildCollection<UIElement>(this);
         }
 
-        public UIElementCollection Children { get; private set; }
+        public ChildCollection<UIElement> Children { get; private set; }
         public Brush Background { get; set; }
     }
 
@@ -211,10 +193,10 @@ namespace System.Windows.Controls
     {
         public ItemsControl()
         {
-            Items = new ItemCollection(this);
+            Items = new ChildCollection<object>(this);
         }
 
-        public ItemCollection Items { get; private set; }
+        public ChildCollection<object> Items { get; private set; }
         public IEnumerable ItemsSource { get; set; }
         public DataTemplate ItemTemplate { get; set; }
     }
