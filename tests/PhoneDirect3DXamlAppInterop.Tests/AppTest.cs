@@ -30,10 +30,18 @@ namespace PhoneDirect3DXamlAppInterop.Tests
             IsolatedStorageSettings.ApplicationSettings.Clear();
             MessageBox.Answers.Clear();
             MessageBox.Shown.Clear();
+            Microsoft.Phone.Marketplace.LicenseInformation.Licensed = false;
             Environment.SetEnvironmentVariable("SDCARD_DIR", null);
             Environment.SetEnvironmentVariable("ONEDRIVE_DIR", null);
             app = new App();
             frame = app.RootFrame;
+        }
+
+        // A licensed app past its first run: the main page does not jump to the help page.
+        protected void License()
+        {
+            Microsoft.Phone.Marketplace.LicenseInformation.Licensed = true;
+            new AppSettings().FirstRunSetting = false;
         }
 
         // Launches the app as the phone does; the trial's help page, when it comes, is left with back.

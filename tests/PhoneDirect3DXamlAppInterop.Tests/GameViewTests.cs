@@ -15,19 +15,13 @@ using Xunit;
 
 namespace PhoneDirect3DXamlAppInterop.Tests
 {
-    public class GameViewTests : AppTest, IDisposable
+    public class GameViewTests : AppTest
     {
         private readonly Direct3DBackground core = new Direct3DBackground();
 
         public GameViewTests()
         {
-            LicenseInformation.Licensed = true;
-            new AppSettings().FirstRunSetting = false;
-        }
-
-        public void Dispose()
-        {
-            LicenseInformation.Licensed = false;
+            License();
         }
 
         private GameView Loaded()

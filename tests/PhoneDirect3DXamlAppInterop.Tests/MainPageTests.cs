@@ -14,6 +14,11 @@ namespace PhoneDirect3DXamlAppInterop.Tests
 {
     public class MainPageTests : AppTest
     {
+        public MainPageTests()
+        {
+            License();
+        }
+
         [Fact]
         public void Internal_ListsThePhonesRomsGroupedAsPhoneFiles()
         {
