@@ -69,23 +69,7 @@ namespace System.Windows.Controls
         }
     }
 
-    [ContentProperty("Content")]
-    public class UserControl : Control
-    {
-        private UIElement content;
-
-        public UIElement Content
-        {
-            get { return content; }
-            set
-            {
-                content = value;
-                var element = value as FrameworkElement;
-                if (element != null)
-                    element.Parent = this;
-            }
-        }
-    }
+    public class UserControl : ContentControl { }
 
     public class Button : ContentControl
     {
