@@ -185,10 +185,7 @@ namespace System.Windows.Controls
         public DataTemplate ItemTemplate { get; set; }
     }
 
-    public class ListBox : ItemsControl
-    {
-        public object SelectedItem { get; set; }
-    }
+    public class ListBox : ItemsControl { }
 
     public class RangeBase : Control
     {

@@ -71,7 +71,6 @@ namespace System.Windows
         private object dataContext;
 
         public string Name { get; set; }
-        public object Tag { get; set; }
         public DependencyObject Parent { get; internal set; }
         public ResourceDictionary Resources { get; } = new ResourceDictionary();
 
