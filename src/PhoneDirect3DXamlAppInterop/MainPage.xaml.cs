@@ -146,6 +146,7 @@ namespace PhoneDirect3DXamlAppInterop
             
             if (NavigationContext.QueryString.TryGetValue("fileToken", out fileTokenSHA))
             {
+                NavigationContext.QueryString.Remove("fileToken");
                 string shareName = SharedStorageAccessManager.GetSharedFileName(fileTokenSHA);
                 GameDesc shareItem = new GameDesc(shareName, "", shareName, false, false);
                 updateRecent(shareItem, true);

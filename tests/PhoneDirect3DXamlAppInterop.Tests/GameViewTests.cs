@@ -274,7 +274,23 @@ namespace PhoneDirect3DXamlAppInterop.Tests
 
             Assert.Equal("shared.bin", core.Rom);
             Assert.Equal(new byte[] { 5, 6, 7 }, File.ReadAllBytes(Path.Combine(LocalStore.Root, "shared.bin")));
+
+            frame.PressBackKey();
+            frame.PressBackKey();
+            Run();
+            MainPage page = Assert.IsType<MainPage>(frame.Content);
+            Assert.Equal("shared.bin", ((List<GameDesc>)page.RecentRomList.ItemsSource).First().Name);
             Assert.Equal("shared.bin", SavedRecent().First().Name);
+        }
+
+        [Fact]
+        public void ASharedFileThatIsGone_EndsOnTheMainPageWithoutReopeningTheGame()
+        {
+            MainPage page = Launch("?fileToken=" + Path.Combine(NewFolder(), "gone.bin"));
+            Run();
+
+            Assert.NotNull(page);
+            Assert.Same(page, frame.Content);
         }
     }
 }
