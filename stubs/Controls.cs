@@ -248,7 +248,9 @@ namespace System.Windows.Media
 
     public class ImageSource : DependencyObject { }
 
-    public class TranslateTransform : DependencyObject
+    public class Transform : DependencyObject { }
+
+    public class TranslateTransform : Transform
     {
         public double X { get; set; }
         public double Y { get; set; }

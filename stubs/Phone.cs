@@ -114,6 +114,15 @@ namespace Microsoft.Phone.Controls
                 GoBack();
         }
 
+        // Something covers the app (the lock screen, a call), or leaves it again.
+        public void Obscure(bool obscured)
+        {
+            if (obscured && Obscured != null)
+                Obscured(this, new ObscuredEventArgs());
+            else if (!obscured && Unobscured != null)
+                Unobscured(this, EventArgs.Empty);
+        }
+
         // The phone's user turns the phone.
         public void Turn(PageOrientation orientation)
         {

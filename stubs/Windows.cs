@@ -39,6 +39,7 @@ namespace System.Windows
         internal readonly Dictionary<string, object> attached = new Dictionary<string, object>();
 
         public Visibility Visibility { get; set; }
+        public System.Windows.Media.Transform RenderTransform { get; set; }
 
         public event MouseButtonEventHandler MouseLeftButtonDown;
         public event EventHandler<GestureEventArgs> Hold;

@@ -119,10 +119,6 @@ namespace PhoneDirect3DXamlAppInterop
             licence = new LicenseInformation();
             trialMode = licence.IsTrial();
             autoSave = settings.AutoSaveSetting;
-
-            var rootFrame = (App.Current as App).RootFrame;
-            rootFrame.Obscured += OnObscured;
-            rootFrame.Unobscured += Unobscured;
         }
 
         private void OnObscured(object sender, ObscuredEventArgs e){
@@ -140,6 +136,10 @@ namespace PhoneDirect3DXamlAppInterop
 
         protected override void OnNavigatedFrom(System.Windows.Navigation.NavigationEventArgs e)
         {
+            var rootFrame = (App.Current as App).RootFrame;
+            rootFrame.Obscured -= OnObscured;
+            rootFrame.Unobscured -= Unobscured;
+
             if (m_d3dBackground != null)
             {
                 // When leave OnGameView class page, stop emulator thread
@@ -165,6 +165,10 @@ namespace PhoneDirect3DXamlAppInterop
 
         protected override void OnNavigatedTo(System.Windows.Navigation.NavigationEventArgs e)
         {
+            var rootFrame = (App.Current as App).RootFrame;
+            rootFrame.Obscured += OnObscured;
+            rootFrame.Unobscured += Unobscured;
+
             if (m_d3dBackground != null)
             {
                 Apply_Settings();
@@ -445,6 +449,10 @@ namespace PhoneDirect3DXamlAppInterop
 
                 var ExternalDevs = await ExternalStorage.GetExternalStorageDevicesAsync();
                 var SD = ExternalDevs.FirstOrDefault();
+                if (SD == null)
+                {
+                    throw new FileNotFoundException();
+                }
                 ExternalStorageFile SDFile = await SD.GetFileAsync(filename);
                 Stream file_stream = await SDFile.OpenForReadAsync();
                 int sindex = filename.LastIndexOf("\\") + 1;
@@ -467,7 +475,6 @@ namespace PhoneDirect3DXamlAppInterop
                             NeedsCopy = true;
                         }
                         file1.Dispose();
-                        file_stream.Dispose();
                     }
                     else
                     {
@@ -481,6 +488,7 @@ namespace PhoneDirect3DXamlAppInterop
                 catch (UnauthorizedAccessException)
                 {
                 }
+                file_stream.Dispose();
 
                 if (NeedsCopy)
                 {
@@ -638,6 +646,7 @@ namespace PhoneDirect3DXamlAppInterop
             }
             catch (InvalidOperationException)
             {
+                if (AppFileStream != null) AppFileStream.Dispose();
                 if (IsolatedStorageFile.GetUserStoreForApplication().FileExists(filename))
                 {
                     IsolatedStorageFile.GetUserStoreForApplication().DeleteFile(filename);
@@ -645,6 +654,7 @@ namespace PhoneDirect3DXamlAppInterop
             }
             catch (IsolatedStorageException)
             {
+                if (AppFileStream != null) AppFileStream.Dispose();
                 if (IsolatedStorageFile.GetUserStoreForApplication().FileExists(filename))
                 {
                     IsolatedStorageFile.GetUserStoreForApplication().DeleteFile(filename);
@@ -652,6 +662,7 @@ namespace PhoneDirect3DXamlAppInterop
             }
             catch (NotSupportedException)
             {
+                if (AppFileStream != null) AppFileStream.Dispose();
                 if (IsolatedStorageFile.GetUserStoreForApplication().FileExists(filename))
                 {
                     IsolatedStorageFile.GetUserStoreForApplication().DeleteFile(filename);
@@ -659,6 +670,7 @@ namespace PhoneDirect3DXamlAppInterop
             }
             catch (ArgumentNullException)
             {
+                if (AppFileStream != null) AppFileStream.Dispose();
                 if (IsolatedStorageFile.GetUserStoreForApplication().FileExists(filename))
                 {
                     IsolatedStorageFile.GetUserStoreForApplication().DeleteFile(filename);
@@ -666,6 +678,7 @@ namespace PhoneDirect3DXamlAppInterop
             }
             catch (ArgumentOutOfRangeException)
             {
+                if (AppFileStream != null) AppFileStream.Dispose();
                 if (IsolatedStorageFile.GetUserStoreForApplication().FileExists(filename))
                 {
                     IsolatedStorageFile.GetUserStoreForApplication().DeleteFile(filename);
@@ -673,6 +686,7 @@ namespace PhoneDirect3DXamlAppInterop
             }
             catch (FileNotFoundException)
             {
+                if (AppFileStream != null) AppFileStream.Dispose();
                 if (IsolatedStorageFile.GetUserStoreForApplication().FileExists(filename))
                 {
                     IsolatedStorageFile.GetUserStoreForApplication().DeleteFile(filename);
@@ -680,13 +694,15 @@ namespace PhoneDirect3DXamlAppInterop
             }
             catch (OverflowException)
             {
+                if (AppFileStream != null) AppFileStream.Dispose();
                 if (IsolatedStorageFile.GetUserStoreForApplication().FileExists(filename))
                 {
                     IsolatedStorageFile.GetUserStoreForApplication().DeleteFile(filename);
                 }
             }
-            catch (TaskCanceledException)
+            catch (OperationCanceledException)
             {
+                if (AppFileStream != null) AppFileStream.Dispose();
                 if (IsolatedStorageFile.GetUserStoreForApplication().FileExists(filename))
                 {
                     IsolatedStorageFile.GetUserStoreForApplication().DeleteFile(filename);

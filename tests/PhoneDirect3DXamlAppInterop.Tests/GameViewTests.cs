@@ -98,10 +98,29 @@ namespace PhoneDirect3DXamlAppInterop.Tests
         }
 
         [Fact]
-        public void ARomThatDoesNotLoad_GoesBackToTheMainPage()
+        public void CancellingTheCopy_LeavesNoPartOfTheRomAndGoesBack()
+        {
+            string card = NewFolder();
+            File.WriteAllBytes(Path.Combine(card, "big.bin"), new byte[11 << 20]);
+            MainPage page = ShowSDCard(card);
+
+            ItemButton(page.RomList, Listed(page.RomList).Single()).Tap();
+            Run(() => frame.Content is GameView && ((GameView)frame.Content).copyWindow.IsOpen);
+            ((GameView)frame.Content).copyCancelButton.Tap();
+            Run(() => frame.Content == page);
+
+            Assert.False(store.FileExists("big.bin"));
+            Assert.Null(core.Rom);
+        }
+
+        // A phone ROM that is gone, and an SD ROM with no card in the phone.
+        [Theory]
+        [InlineData("infilename=gone.z")]
+        [InlineData("sdfilename=gone.bin")]
+        public void ARomThatDoesNotLoad_GoesBackToTheMainPage(string query)
         {
             MainPage page = Launch();
-            frame.Navigate(new Uri("/GameView.xaml?infilename=gone.z", UriKind.Relative));
+            frame.Navigate(new Uri("/GameView.xaml?" + query, UriKind.Relative));
             Run(() => frame.Content is GameView);
             Run(() => frame.Content == page);
         }
@@ -220,6 +239,9 @@ namespace PhoneDirect3DXamlAppInterop.Tests
             Run(() => frame.Content is Options);
             var options = (Options)frame.Content;
             Assert.False(options.Bios.IsEnabled);
+            frame.Obscure(true);
+            frame.Obscure(false);
+            Assert.True(core.IsPaused);
 
             options.Volume.Value = 51;
             ((ApplicationBarIconButton)options.ApplicationBar.Buttons[0]).Tap();

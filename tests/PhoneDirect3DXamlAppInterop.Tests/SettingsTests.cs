@@ -63,6 +63,8 @@ namespace PhoneDirect3DXamlAppInterop.Tests
 
             Assert.Same(pad, frame.Content);
             Assert.True(pad.ApplicationBar.IsVisible);
+            for (int k = 0; k < PadKeys.Length; k++)
+                Assert.Same(Key(pad, k).translate, Key(pad, k).RenderTransform);
             Tap(pad, 0);
             Run(() => frame.Content is Options);
 

@@ -15,6 +15,7 @@ namespace DragImage
         public DraggableImage()
         {
             Children.Add(image);
+            RenderTransform = translate;
             ManipulationDelta += DraggableImage_ManipulationDelta;
         }
 
