@@ -179,7 +179,7 @@ namespace PhoneDirect3DXamlAppInterop
                 XmlSerializer RecentSerializer1 = new XmlSerializer(RecentDescSource.GetType());
                 IsolatedStorageFile RecentIsoStore1 = IsolatedStorageFile.GetUserStoreForApplication();
 
-                IsolatedStorageFileStream RecentIsoReadStream1 = new IsolatedStorageFileStream("recentRoms.xml", FileMode.Open, RecentIsoStore1);
+                using IsolatedStorageFileStream RecentIsoReadStream1 = new IsolatedStorageFileStream("recentRoms.xml", FileMode.Open, RecentIsoStore1);
                 if (RecentIsoReadStream1 == null)
                     return;
                 XmlReader RecentXReader1 = XmlReader.Create(RecentIsoReadStream1);
@@ -1133,7 +1133,7 @@ namespace PhoneDirect3DXamlAppInterop
                     {
                         counter++;
                         btnUploadSaves.Content = AppResources.UploadFileText + " " + counter + " " + AppResources.FromText + " " + SaveDescSource.Count;
-                        IsolatedStorageFileStream fileStream = IsolatedStorageFile.GetUserStoreForApplication().OpenFile(file.Path, FileMode.Open);
+                        using IsolatedStorageFileStream fileStream = IsolatedStorageFile.GetUserStoreForApplication().OpenFile(file.Path, FileMode.Open);
                         if (fileStream == null)
                             continue;
                         saveprogressBar.Value = 0;
@@ -1224,7 +1224,7 @@ namespace PhoneDirect3DXamlAppInterop
                     {
                         counter++;
                         btnUploadMem.Content = AppResources.UploadFileText + " " + counter + " " + AppResources.FromText + " " + SaveDescSource.Count;
-                        IsolatedStorageFileStream fileStream = IsolatedStorageFile.GetUserStoreForApplication().OpenFile(file.Path, FileMode.Open);
+                        using IsolatedStorageFileStream fileStream = IsolatedStorageFile.GetUserStoreForApplication().OpenFile(file.Path, FileMode.Open);
                         if (fileStream == null)
                             continue;
                         saveprogressBar.Value = 0;
