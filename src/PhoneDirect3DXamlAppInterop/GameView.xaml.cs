@@ -24,7 +24,6 @@ using Microsoft.Phone.Tasks;
 using Windows.Phone.Storage.SharedAccess;
 using Microsoft.Phone.Marketplace;
 using Telerik.Windows.Controls;
-using PhoneDirect3DXamlAppInterop;
 
 namespace PhoneDirect3DXamlAppInterop
 {
@@ -80,41 +79,41 @@ namespace PhoneDirect3DXamlAppInterop
             this.ApplicationBar.Opacity = 0.5;
             this.ApplicationBar.Mode = ApplicationBarMode.Default;
 
-            // Positivo Buttonq
-            ApplicationBarIconButton btnIw = new ApplicationBarIconButton(new Uri("/Assets/save.png", UriKind.Relative));
-            btnIw.Text = AppResources.SaveStateButtonText;
-            btnIw.Click += new EventHandler(State_Save_Click);
+            // Icon buttons
+            ApplicationBarIconButton saveStateButton = new ApplicationBarIconButton(new Uri("/Assets/save.png", UriKind.Relative));
+            saveStateButton.Text = AppResources.SaveStateButtonText;
+            saveStateButton.Click += new EventHandler(State_Save_Click);
             
-            ApplicationBarIconButton btnIr = new ApplicationBarIconButton(new Uri("/Assets/sync.png", UriKind.Relative));
-            btnIr.Text = AppResources.LoadStateButtonText;
-            btnIr.Click += new EventHandler(State_Load_Click);
+            ApplicationBarIconButton loadStateButton = new ApplicationBarIconButton(new Uri("/Assets/sync.png", UriKind.Relative));
+            loadStateButton.Text = AppResources.LoadStateButtonText;
+            loadStateButton.Click += new EventHandler(State_Load_Click);
 
-            ApplicationBarIconButton btnIs = new ApplicationBarIconButton(new Uri("/Assets/feature.settings.png", UriKind.Relative));
-            btnIs.Text = AppResources.SettingsButtonText;
-            btnIs.Click += new EventHandler(Open_Settings);
+            ApplicationBarIconButton settingsButton = new ApplicationBarIconButton(new Uri("/Assets/feature.settings.png", UriKind.Relative));
+            settingsButton.Text = AppResources.SettingsButtonText;
+            settingsButton.Click += new EventHandler(Open_Settings);
             
-            this.ApplicationBar.Buttons.Add(btnIw);
-            this.ApplicationBar.Buttons.Add(btnIr);
-            this.ApplicationBar.Buttons.Add(btnIs);
+            this.ApplicationBar.Buttons.Add(saveStateButton);
+            this.ApplicationBar.Buttons.Add(loadStateButton);
+            this.ApplicationBar.Buttons.Add(settingsButton);
             
-            //Negativo Buttons
-            ApplicationBarMenuItem btnMl = new ApplicationBarMenuItem();
-            btnMl.Text = AppResources.LoadRomText;
-            btnMl.Click += new EventHandler(Load_Rom);
+            // Menu items
+            ApplicationBarMenuItem loadRomItem = new ApplicationBarMenuItem();
+            loadRomItem.Text = AppResources.LoadRomText;
+            loadRomItem.Click += new EventHandler(Load_Rom);
 
-            ApplicationBarMenuItem btnMc = new ApplicationBarMenuItem();
-            btnMc.Text = AppResources.ChangeDiskText;
-            btnMc.Click += new EventHandler(ChangeDiskItem_Click);
+            ApplicationBarMenuItem changeDiskItem = new ApplicationBarMenuItem();
+            changeDiskItem.Text = AppResources.ChangeDiskText;
+            changeDiskItem.Click += new EventHandler(ChangeDiskItem_Click);
             
 
-            ApplicationBarMenuItem btnMr = new ApplicationBarMenuItem();
-            btnMr.Text = AppResources.ResetText;
-            btnMr.Click += new EventHandler(Game_Reset);
+            ApplicationBarMenuItem resetItem = new ApplicationBarMenuItem();
+            resetItem.Text = AppResources.ResetText;
+            resetItem.Click += new EventHandler(Game_Reset);
                        
 
-            this.ApplicationBar.MenuItems.Add(btnMc);
-            this.ApplicationBar.MenuItems.Add(btnMl);
-            this.ApplicationBar.MenuItems.Add(btnMr);
+            this.ApplicationBar.MenuItems.Add(changeDiskItem);
+            this.ApplicationBar.MenuItems.Add(loadRomItem);
+            this.ApplicationBar.MenuItems.Add(resetItem);
                   
             licence = new LicenseInformation();
             trialMode = licence.IsTrial();
@@ -492,7 +491,7 @@ namespace PhoneDirect3DXamlAppInterop
 
                 if (NeedsCopy)
                 {
-                    await CopySDRomM(filename);
+                    await CopySDRom(filename);
                 }
 
                 await Start_Rom(substrFilename);
@@ -558,7 +557,7 @@ namespace PhoneDirect3DXamlAppInterop
         }
 
 
-        private async Task CopySDRomM(string filepath)
+        private async Task CopySDRom(string filepath)
         {
             Stream SDFileStream = null;
             Stream AppFileStream = null;
@@ -957,7 +956,7 @@ namespace PhoneDirect3DXamlAppInterop
                     if (MessageBox.Show(AppResources.SaveConfirmText, AppResources.WarningText, MessageBoxButton.OKCancel) == MessageBoxResult.OK)
                     {
                         currentState = Convert.ToInt32(stateItem.id);
-                        State_Save((object)sender, e);
+                        State_Save(sender, e);
                     }
                 }
                 else
@@ -966,7 +965,7 @@ namespace PhoneDirect3DXamlAppInterop
                     if (MessageBox.Show(AppResources.LoadConfirmText, AppResources.WarningText, MessageBoxButton.OKCancel) == MessageBoxResult.OK)
                     {
                         currentState = Convert.ToInt32(stateItem.id);
-                        State_Load((object)sender, e);
+                        State_Load(sender, e);
                     }
                 }
 
