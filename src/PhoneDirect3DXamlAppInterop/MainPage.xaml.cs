@@ -29,7 +29,7 @@ namespace PhoneDirect3DXamlAppInterop
 {
     public partial class MainPage : PhoneApplicationPage
     {
-        private List<GameDesc> FtpDescSource = new List<GameDesc>();
+        private List<GameDesc> InternalDescSource = new List<GameDesc>();
         private List<AlphaKeyGroup<GameDesc>> FileList = null;
 
         private List<GameDesc> SDDescSource = new List<GameDesc>();
@@ -126,7 +126,7 @@ namespace PhoneDirect3DXamlAppInterop
 
             radRateApplicationReminder.Notify();
 
-            string fileTokenSHA;
+            string fileToken;
             
             string swap;
             if (NavigationContext.QueryString.TryGetValue("swap", out swap) && swap == "true")
@@ -144,13 +144,13 @@ namespace PhoneDirect3DXamlAppInterop
                 {}
             }
             
-            if (NavigationContext.QueryString.TryGetValue("fileToken", out fileTokenSHA))
+            if (NavigationContext.QueryString.TryGetValue("fileToken", out fileToken))
             {
                 NavigationContext.QueryString.Remove("fileToken");
-                string shareName = SharedStorageAccessManager.GetSharedFileName(fileTokenSHA);
+                string shareName = SharedStorageAccessManager.GetSharedFileName(fileToken);
                 GameDesc shareItem = new GameDesc(shareName, "", shareName, false, false);
                 updateRecent(shareItem, true);
-                string update = "/GameView.xaml?fileToken=" + fileTokenSHA;
+                string update = "/GameView.xaml?fileToken=" + fileToken;
                 NavigationService.Navigate(new Uri(update, UriKind.Relative));
             }
             
@@ -884,12 +884,12 @@ namespace PhoneDirect3DXamlAppInterop
         {
 
             if (FileList == null)
-                FileList = AlphaKeyGroup<GameDesc>.CreateGroups(FtpDescSource, System.Threading.Thread.CurrentThread.CurrentCulture, (GameDesc s) => { return s.Name; }, true);
+                FileList = AlphaKeyGroup<GameDesc>.CreateGroups(InternalDescSource, System.Threading.Thread.CurrentThread.CurrentCulture, (GameDesc s) => { return s.Name; }, true);
 
             StorageFolder local = Windows.Storage.ApplicationData.Current.LocalFolder;
 
             IReadOnlyList<StorageFile> sampleFiles = await local.GetFilesAsync();
-            FtpDescSource.Clear();
+            InternalDescSource.Clear();
 
             foreach (StorageFile file in sampleFiles)
             {
@@ -916,9 +916,9 @@ namespace PhoneDirect3DXamlAppInterop
                     continue;
                 }
                 
-                FtpDescSource.Add(new GameDesc(file.Path, AppResources.SizeText + " " + (file.GetBasicPropertiesAsync().GetAwaiter().GetResult()).Size / 1024 / 1024 + "MB", file.Name, false, false));
+                InternalDescSource.Add(new GameDesc(file.Path, AppResources.SizeText + " " + (file.GetBasicPropertiesAsync().GetAwaiter().GetResult()).Size / 1024 / 1024 + "MB", file.Name, false, false));
             }
-            FileList = AlphaKeyGroup<GameDesc>.CreateGroups(FtpDescSource, System.Threading.Thread.CurrentThread.CurrentCulture, (GameDesc s) => { return s.Name; }, true);
+            FileList = AlphaKeyGroup<GameDesc>.CreateGroups(InternalDescSource, System.Threading.Thread.CurrentThread.CurrentCulture, (GameDesc s) => { return s.Name; }, true);
             RomList.ItemsSource = FileList;
             
             
@@ -1016,8 +1016,7 @@ namespace PhoneDirect3DXamlAppInterop
                 }
                 else
                 {
-                    var temp = await device.RootFolder.GetFolderAsync(folderPath);
-                    src = temp;
+                    src = await device.RootFolder.GetFolderAsync(folderPath);
                     SDDescSource.Add(new GameDesc("", "..", " "+AppResources.ReturnText, true, true));
                 }
 
@@ -1118,9 +1117,9 @@ namespace PhoneDirect3DXamlAppInterop
                     {}
                     if (parentFolderId == "")
                     {
-                        LiveOperationResult RM;
-                        RM = await client.GetAsync("me/skydrive/files");
-                        List<dynamic> folders = (List<dynamic>)RM.Result["data"];
+                        LiveOperationResult filesResult;
+                        filesResult = await client.GetAsync("me/skydrive/files");
+                        List<dynamic> folders = (List<dynamic>)filesResult.Result["data"];
                         foreach (dynamic folder in folders)
                         {
                             if (folder["type"] == "folder" && folder["name"] == "PSXsaves")
@@ -1209,9 +1208,9 @@ namespace PhoneDirect3DXamlAppInterop
                     }
                     if (parentFolderId == "")
                     {
-                        LiveOperationResult RM;
-                        RM = await client.GetAsync("me/skydrive/files");
-                        List<dynamic> folders = (List<dynamic>)RM.Result["data"];
+                        LiveOperationResult filesResult;
+                        filesResult = await client.GetAsync("me/skydrive/files");
+                        List<dynamic> folders = (List<dynamic>)filesResult.Result["data"];
                         foreach (dynamic folder in folders)
                         {
                             if (folder["type"] == "folder" && folder["name"] == "PSXsaves")
@@ -1273,9 +1272,9 @@ namespace PhoneDirect3DXamlAppInterop
             }
             try
             {
-                LiveOperationResult RM;
-                RM = await client.GetAsync("me/skydrive/files");
-                List<dynamic> folders = (List<dynamic>)RM.Result["data"];
+                LiveOperationResult filesResult;
+                filesResult = await client.GetAsync("me/skydrive/files");
+                List<dynamic> folders = (List<dynamic>)filesResult.Result["data"];
                 string folderId = "";
                 foreach (dynamic folder in folders)
                 {
@@ -1287,8 +1286,8 @@ namespace PhoneDirect3DXamlAppInterop
                     RadMessageBox.Show(AppResources.ErrorText, MessageBoxButtons.OK, AppResources.FolderNotFoundText);
                     return;
                 }
-                RM = await client.GetAsync(folderId + "/files");
-                folders = (List<dynamic>)RM.Result["data"];
+                filesResult = await client.GetAsync(folderId + "/files");
+                folders = (List<dynamic>)filesResult.Result["data"];
                 if (folders == null)
                 {
                     RadMessageBox.Show(AppResources.ErrorText, MessageBoxButtons.OK, AppResources.NoFilesDownText);
@@ -1369,9 +1368,9 @@ namespace PhoneDirect3DXamlAppInterop
             }
             try
             {
-                LiveOperationResult RM;
-                RM = await client.GetAsync("me/skydrive/files");
-                List<dynamic> folders = (List<dynamic>)RM.Result["data"];
+                LiveOperationResult filesResult;
+                filesResult = await client.GetAsync("me/skydrive/files");
+                List<dynamic> folders = (List<dynamic>)filesResult.Result["data"];
                 string folderId = "";
                 foreach (dynamic folder in folders)
                 {
@@ -1383,9 +1382,9 @@ namespace PhoneDirect3DXamlAppInterop
                     RadMessageBox.Show(AppResources.ErrorText, MessageBoxButtons.OK, AppResources.FolderNotFoundText);
                     return;
                 }
-                RM = await client.GetAsync(folderId + "/files");
+                filesResult = await client.GetAsync(folderId + "/files");
                 
-                folders = (List<dynamic>)RM.Result["data"];
+                folders = (List<dynamic>)filesResult.Result["data"];
                 if (folders == null)
                 {
                     
