@@ -91,7 +91,7 @@ namespace PhoneDirect3DXamlAppInterop
 			{
 				if (stream != null)
 				{
-					((IDisposable)stream).Dispose();
+					stream.Dispose();
 				}
 			}
 			return image;

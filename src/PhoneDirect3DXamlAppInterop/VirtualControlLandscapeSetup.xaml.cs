@@ -31,7 +31,7 @@ namespace PhoneDirect3DXamlAppInterop
 
             ApplicationBarIconButton appBarDoneButton =
                 new ApplicationBarIconButton(new Uri("/Assets/check.png", UriKind.Relative));
-            appBarDoneButton.Text = AppResources.DoneButtonText; ;
+            appBarDoneButton.Text = AppResources.DoneButtonText;
             appBarDoneButton.Click += new EventHandler(doneButton_Click);
 
             ApplicationBarIconButton appBarCancelButton =

@@ -177,7 +177,7 @@ namespace PhoneDirect3DXamlAppInterop
 
                 tempint = settings.L2KeyPosSetting;
                 tempint[0] = tempint[0] + (int)L2Key.translate.X;
-                tempint[1] = tempint[1] + (int)L2Key.translate.Y; ;
+                tempint[1] = tempint[1] + (int)L2Key.translate.Y;
                 settings.L2KeyPosSetting = tempint;
 
                 tempint = settings.R2KeyPosSetting;
